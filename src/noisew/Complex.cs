@@ -143,6 +143,16 @@ struct Complex {
         return this;
     }
 
+    public static Complex operator +(Complex a, Complex b) {
+        return a.op_Addition(b);
+    }
+    public static Complex operator *(Complex a, Complex b) {
+        return a.op_Multiply(b);
+    }
+    public static Complex operator /(Complex a, Complex b) {
+        return a.op_Division(b);
+    }
+
     public Complex SetReal(double value) {
         r = value;
         i = 0.0;

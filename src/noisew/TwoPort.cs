@@ -100,6 +100,10 @@ struct TwoPort {
         return this;
     }
 
+    public static TwoPort operator *(TwoPort a, TwoPort b) {
+        return a.op_Multiply(b);
+    }
+
     public TwoPort series(Complex z) {
         Element11.Set(1.0, 0.0);
         Element12 = z;

@@ -98,9 +98,9 @@ class NoiseWin {
         for (int i=0; i<125; i++) {
             f[i] = Math.Pow(10, (i + 50) / 100.0 + 5);
             z1 [i] = imp1.calculate(f[i]);
-            z2 [i] = imp1.PcbImpedance.abs();
-            z3 [i] = imp1.PcbCurrent.abs();
-            z4 [i] = imp1.curall.abs();
+            z2 [i] = imp1.PcbImpedance.Magnitude();
+            z3 [i] = imp1.PcbCurrent.Magnitude();
+            z4 [i] = imp1.curall.Magnitude();
         }
     }
 
@@ -109,9 +109,9 @@ class NoiseWin {
         for (int i=125; i<250; i++) {
             f[i] = Math.Pow(10, (i + 50) / 100.0 + 5);
             z1 [i] = imp1.calculate(f[i]);
-            z2 [i] = imp1.PcbImpedance.abs();
-            z3 [i] = imp1.PcbCurrent.abs();
-            z4 [i] = imp1.curall.abs();
+            z2 [i] = imp1.PcbImpedance.Magnitude();
+            z3 [i] = imp1.PcbCurrent.Magnitude();
+            z4 [i] = imp1.curall.Magnitude();
         }
     }
 
@@ -120,9 +120,9 @@ class NoiseWin {
         for (int i=250; i<375; i++) {
             f[i] = Math.Pow(10, (i + 50) / 100.0 + 5);
             z1 [i] = imp1.calculate(f[i]);
-            z2 [i] = imp1.PcbImpedance.abs();
-            z3 [i] = imp1.PcbCurrent.abs();
-            z4 [i] = imp1.curall.abs();
+            z2 [i] = imp1.PcbImpedance.Magnitude();
+            z3 [i] = imp1.PcbCurrent.Magnitude();
+            z4 [i] = imp1.curall.Magnitude();
         }
     }
 
@@ -131,9 +131,9 @@ class NoiseWin {
         for (int i=375; i<500; i++) {
             f[i] = Math.Pow(10, (i + 50) / 100.0 + 5);
             z1 [i] = imp1.calculate(f[i]);
-            z2 [i] = imp1.PcbImpedance.abs();
-            z3 [i] = imp1.PcbCurrent.abs();
-            z4 [i] = imp1.curall.abs();
+            z2 [i] = imp1.PcbImpedance.Magnitude();
+            z3 [i] = imp1.PcbCurrent.Magnitude();
+            z4 [i] = imp1.curall.Magnitude();
         }
     }
 
