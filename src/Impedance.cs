@@ -116,6 +116,7 @@ class Impedance
 		    case KEY.CLK:
 		    case KEY.SIN:
 		    case KEY.FLAT:
+			known = false;
 			break;
 		    default:
 			p.ferr = 1;

@@ -58,10 +58,12 @@ public class NoiseWinTests {
     }
 
     [Fact]
-    public void ImpedanceViewDrawsLParallelC() {
-        var win = Run(0, 0, "l 1n", "c 100n");
-        foreach (int x in new[] { 50, 150, 300 })
-            Assert.InRange(RedY(win.img_freq, x), FreqY(LparallelC(Omega(x))) - 2, FreqY(LparallelC(Omega(x))) + 2);
+    public void ImpedanceViewDrawsLParallelCWhereverTheSourceStands() {
+        foreach (var net in new[] { new[] { "l 1n", "c 100n", "clk 100meg 1" }, new[] { "clk 100meg 1", "l 1n", "c 100n" } }) {
+            var win = Run(0, 0, net);
+            foreach (int x in new[] { 50, 150, 300 })
+                Assert.InRange(RedY(win.img_freq, x), FreqY(LparallelC(Omega(x))) - 2, FreqY(LparallelC(Omega(x))) + 2);
+        }
     }
 
     [Fact]
@@ -117,5 +119,8 @@ public class NoiseWinTests {
         string[] point = txt.Substring(4, txt.Length - 5).Split(',');
         double z = LparallelC(2 * Math.PI * Unit.ParseValue(point[0]));
         Assert.InRange(Unit.ParseValue(point[1]), z * 0.98, z * 1.02);
+        // the red curve of the current view is the gain at Vcc, the other one at the board capacitor
+        win = Run(1, 0, "l 10n", "pc 10u", "c 100n");
+        Assert.StartsWith("IGvcc(", win.value(1, 150, RedY(win.img_freq, 150)));
     }
 }

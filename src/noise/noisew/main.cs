@@ -431,12 +431,12 @@ class NoiseWin {
 				if (Math.Abs(-x + ss) > 2) continue;
 				int xx = y2j(z3[ss]);
 				if (Math.Abs(xx - y) <= 2) {
-					txt = "IGvcc(" + Unit.FormatValue(f[ss]) + "," + Unit.FormatValue(z3[ss]) + ")";
+					txt = "IGpc(" + Unit.FormatValue(f[ss]) + "," + Unit.FormatValue(z3[ss]) + ")";
 					break;
 				} else {
 					xx = y2j(z4[ss]);
 					if (Math.Abs(xx - y) <= 2) {
-						txt = "IGpc(" + Unit.FormatValue(f[ss]) + "," + Unit.FormatValue(z4[ss]) + ")";
+						txt = "IGvcc(" + Unit.FormatValue(f[ss]) + "," + Unit.FormatValue(z4[ss]) + ")";
 						break;
 					} else if (info_on != 0) {
 						for (j=0; imp.frequency(j)>0; j++) {
