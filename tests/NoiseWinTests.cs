@@ -4,7 +4,7 @@ using Xunit;
 
 // One test a job of the main window, through NoiseWin as MainForm joins it.
 public class NoiseWinTests {
-    internal static NoiseWin Run(int mode, int info, params string[] lines) {
+    static NoiseWin Run(int mode, int info, params string[] lines) {
         var win = new NoiseWin(500, 300);
         win.info_on = info;
         win.init_net();
@@ -23,6 +23,10 @@ public class NoiseWinTests {
         }
         Assert.True(top >= 0, "no red curve in column " + x);
         return (top + bottom) / 2;
+    }
+
+    static void RedNear(Bitmap img, int x, int y) {
+        Assert.InRange(RedY(img, x), y - 2, y + 2);
     }
 
     static bool Has(Bitmap img, Color c) {
@@ -54,7 +58,7 @@ public class NoiseWinTests {
         int[] expected = { 1, 1, 0, 1, 0, 1 };
         for (int i = 0; i < lines.Length; i++) Assert.Equal(expected[i], win.read_net(lines[i]));
         win.calculate(0);
-        Assert.InRange(RedY(win.img_freq, 150), FreqY(LparallelC(Omega(150))) - 2, FreqY(LparallelC(Omega(150))) + 2);
+        RedNear(win.img_freq, 150, FreqY(LparallelC(Omega(150))));
     }
 
     [Fact]
@@ -62,7 +66,7 @@ public class NoiseWinTests {
         foreach (var net in new[] { new[] { "l 1n", "c 100n", "clk 100meg 1" }, new[] { "clk 100meg 1", "l 1n", "c 100n" } }) {
             var win = Run(0, 0, net);
             foreach (int x in new[] { 50, 150, 300 })
-                Assert.InRange(RedY(win.img_freq, x), FreqY(LparallelC(Omega(x))) - 2, FreqY(LparallelC(Omega(x))) + 2);
+                RedNear(win.img_freq, x, FreqY(LparallelC(Omega(x))));
         }
     }
 
@@ -70,15 +74,14 @@ public class NoiseWinTests {
     public void CurrentViewDrawsTheGainAtVcc() {
         var win = Run(1, 0, "l 1n", "c 100n");
         double w = Omega(150);
-        int y = FreqY(1 / Math.Abs(1 - w * w * 1e-9 * 100e-9));
-        Assert.InRange(RedY(win.img_freq, 150), y - 2, y + 2);
+        RedNear(win.img_freq, 150, FreqY(1 / Math.Abs(1 - w * w * 1e-9 * 100e-9)));
     }
 
     [Fact]
     public void TimeViewDrawsTheVoltageAtTheInternalNode() {
         // 500 mA at 1 MHz through 1 ohm: -500 mV at 250 ns, which the plot puts at 150 + 150 * 0.5
         var win = Run(2, 0, "r 1", "sin 1meg 500m");
-        Assert.InRange(RedY(win.img_time, 250), 223, 227);
+        RedNear(win.img_time, 250, 225);
     }
 
     [Fact]
