@@ -161,6 +161,7 @@ class Impedance
 	NET p = net;
 	if (p != null) {
 	    do {
+		if (p.ferr==0)
 		switch (p.key) {
 		case KEY.CLK:
 		    for (j=0; j<19; j++) {
@@ -202,6 +203,7 @@ class Impedance
 	p = net;
 	if (p != null) {
 	    do {
+		if (p.ferr==0)
 		switch (p.key) {
 		case KEY.CLK:
 		    for (j=0; j<19; j++) {

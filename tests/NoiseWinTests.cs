@@ -82,6 +82,10 @@ public class NoiseWinTests {
         // 500 mA at 1 MHz through 1 ohm: -500 mV at 250 ns, which the plot puts at 150 + 150 * 0.5
         var win = Run(2, 0, "r 1", "sin 1meg 500m");
         RedNear(win.img_time, 250, 225);
+        // a source line in error drives nothing
+        Assert.Equal(0, win.read_net("sin 1meg -500m"));
+        win.calculate(2);
+        RedNear(win.img_time, 250, 225);
     }
 
     [Fact]

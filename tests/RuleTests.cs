@@ -67,6 +67,7 @@ public class RuleTests {
     public void ClockSpectrumAddsUpItsHarmonics() {
         // the 19 harmonics of a clock carry 2.11 times its current
         var imp = Read("r 2", "clk 100meg 1");
+        Assert.Equal(0, imp.read_line("clk 100meg -1"));
         imp.calc_noise();
         double v = 0, i = 0;
         for (int n = 0; n < 100; n++) {

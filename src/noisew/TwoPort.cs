@@ -140,6 +140,6 @@ struct TwoPort {
     public double trans_phase() {
         double get = Element22.Phase();
         if (get == 0.0) return 0.0;
-        return 1.0 / get;
+        return -get;
     }
 }
