@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 
 //虚数
@@ -33,33 +32,28 @@ struct Complex {
         return Math.Atan(i / rr);
     }
 
-    [SpecialName]
     public Complex op_Addition(Complex b) {
         Complex a = this;
         a.r += b.r;
         a.i += b.i;
         return a;
     }
-    [SpecialName]
     public Complex op_AdditionAssignment(Complex a) {
         this.r += a.r;
         this.i += a.i;
         return this;
     }
-    [SpecialName]
     public Complex op_Subtraction(Complex b) {
         Complex a = this;
         a.r -= b.r;
         a.i -= b.i;
         return a;
     }
-    [SpecialName]
     public Complex op_SubtractionAssignment(Complex a) {
         this.r -= a.r;
         this.i -= a.i;
         return this;
     }
-    [SpecialName]
     public Complex op_Multiply(Complex b) {
         double br, bi, rr, ri, rrbr, rribi, ribr, rrbi;
         Complex ans = new Complex();
@@ -77,7 +71,6 @@ struct Complex {
         ans.i = ribr + rrbi;
         return ans;
     }
-    [SpecialName]
     public Complex op_MultiplicationAssignment(Complex b) {
         double br, bi, rr, ri, rrbr, rribi, ribr, rrbi;
         Complex ans = this;
@@ -95,7 +88,6 @@ struct Complex {
         this.i = ribr + rrbi;
         return this;
     }
-    [SpecialName]
     public Complex op_Division(Complex c) {
         double cr, ci, d;
         double nr, ni, r, i;
@@ -122,7 +114,6 @@ struct Complex {
         return ans;
     }
 
-    [SpecialName]
     public Complex op_DivisionAssignment(Complex b) {
         double br, bi, d, rr, ri;
         Complex ans = this;

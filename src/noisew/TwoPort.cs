@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 //線形２ポートの伝達行列
 struct TwoPort {
     public Complex Element11;
@@ -23,7 +21,6 @@ struct TwoPort {
         return this;
     }
 
-    [SpecialName]
     public TwoPort op_Addition(TwoPort b) {
         TwoPort ans = this;
         ans.Element11.op_AdditionAssignment(b.Element11);
@@ -32,7 +29,6 @@ struct TwoPort {
         ans.Element22.op_AdditionAssignment(b.Element22);
         return ans;
     }
-    [SpecialName]
     public TwoPort op_AdditionAssignment(TwoPort b) {
         Element11.op_AdditionAssignment(b.Element11);
         Element12.op_AdditionAssignment(b.Element12);
@@ -40,7 +36,6 @@ struct TwoPort {
         Element22.op_AdditionAssignment(b.Element22);
         return this;
     }
-    [SpecialName]
     public TwoPort op_Subtraction(TwoPort b) {
         TwoPort ans = this;
         ans.Element11.op_SubtractionAssignment(b.Element11);
@@ -49,7 +44,6 @@ struct TwoPort {
         ans.Element22.op_SubtractionAssignment(b.Element22);
         return ans;
     }
-    [SpecialName]
     public TwoPort op_SubtractionAssignment(TwoPort b) {
         Element11.op_SubtractionAssignment(b.Element11);
         Element12.op_SubtractionAssignment(b.Element12);
@@ -57,7 +51,6 @@ struct TwoPort {
         Element22.op_SubtractionAssignment(b.Element22);
         return this;
     }
-    [SpecialName]
     public TwoPort op_Multiply(TwoPort b) {
         Complex t00i1, t00, t01i1, t01,
             t10i1, t10, t11i1, t11;
@@ -78,7 +71,6 @@ struct TwoPort {
         ans.Element22 = t11.op_Addition(t11i1);
         return ans;
     }
-    [SpecialName]
     public TwoPort op_MultiplicationAssignment(TwoPort b) {
         Complex t00i1, t00, t01i1, t01,
             t10i1, t10, t11i1, t11;
