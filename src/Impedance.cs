@@ -164,7 +164,7 @@ class Impedance
 		if (p.ferr==0)
 		switch (p.key) {
 		case KEY.CLK:
-		    for (j=0; j<19; j++) {
+		    for (j=0; j<Clock.fmax; j++) {
  			i = clk.frequency(j, p.Frequency);
 			v = clk.current(j, p.Loss);
 			clk.Accumulate(i,
@@ -178,7 +178,7 @@ class Impedance
 		    clk.Accumulate(f, calculate(f) * p.Loss, PcbCurrent.Magnitude() * p.Loss);
 		    break;
 		case KEY.FLAT:
-		    for (j=0; j<100; j++) {
+		    for (j=0; j<Clock.tblsize; j++) {
 			clk.VoltageTable[j] += calculate(clk.FrequencyTable[j]) * p.Loss;
 		    }
 		    break;
@@ -206,7 +206,7 @@ class Impedance
 		if (p.ferr==0)
 		switch (p.key) {
 		case KEY.CLK:
-		    for (j=0; j<19; j++) {
+		    for (j=0; j<Clock.fmax; j++) {
 			f = clk.frequency(j, p.Frequency);
 			i = clk.current(j, p.Loss);
 			a = calculate(f) * i * Math.Sin(impall.Phase() + Unit.TwoPi * f * t);
@@ -246,13 +246,13 @@ class Impedance
     }
     public double frequency(int n)
     {
-	if (n >= 100) return 0.0;
+	if (n >= Clock.tblsize) return 0.0;
 	return clk.FrequencyTable[n];
     }
     public double noise(int n)
     {
 	double v;
-	if (n >= 100) return 0.0;
+	if (n >= Clock.tblsize) return 0.0;
 	v = clk.VoltageTable[n];
 	if (v <= 0) return 1e-99;
 	return v;
@@ -260,7 +260,7 @@ class Impedance
     public double current(int n)
     {
 	double v;
-	if (n >= 100) return 0.0;
+	if (n >= Clock.tblsize) return 0.0;
 	v = clk.itbl[n];
 	if (v <= 0) return 1e-99;
 	return v;
@@ -425,7 +425,7 @@ class Impedance
 			s += ("*** ERROR ***\r\n");
 			break;
 		    }
-		    for (int j=0; j<19; j++) {
+		    for (int j=0; j<Clock.fmax; j++) {
 			double w;
 			double i;
 			w = clk.frequency(j, p.Frequency);

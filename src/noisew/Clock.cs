@@ -3,12 +3,12 @@ using System;
 class Clock {
     public static int tblsize = 100;
     public static int fmax = 19;
-    private static double[] fclk = new double[19];
-    private static double[] pclk = new double[19];
+    private static double[] fclk = new double[fmax];
+    private static double[] pclk = new double[fmax];
 
-    public double[] FrequencyTable = new double[100];
-    public double[] VoltageTable = new double[100];
-    public double[] itbl = new double[100];
+    public double[] FrequencyTable = new double[tblsize];
+    public double[] VoltageTable = new double[tblsize];
+    public double[] itbl = new double[tblsize];
 
     public Clock() {
         Initialize();
@@ -22,7 +22,7 @@ class Clock {
             FrequencyTable[i - 1] = Math.Pow(10.0, i * 5.0 / 100.0 + 5.0);
             itbl[i - 1] = 0.0;
             VoltageTable[i - 1] = 0.0;
-        } while (i < 100);
+        } while (i < tblsize);
     }
 
     public void Accumulate(double f, double v, double c) {
@@ -38,12 +38,12 @@ class Clock {
     }
 
     public double frequency(int n, double f) {
-        if (n >= 0 && n <= 18) return fclk[n] * f;
+        if (n >= 0 && n < fmax) return fclk[n] * f;
         return -1.0;
     }
 
     public double current(int n, double p) {
-        if (n >= 0 && n <= 18) return pclk[n] * p;
+        if (n >= 0 && n < fmax) return pclk[n] * p;
         return -1.0;
     }
 
