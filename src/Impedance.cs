@@ -139,15 +139,14 @@ class Impedance
 	if (flg == 0) HasPcb = 0;
 	tmp = new Complex();
 	tmp.SetUnity();
-	Complex lsi = zpcb.Element12 / zpcb.Element22;
-	Complex pcb = zall.Element12 / zall.Element22;
-	this.impall = pcb;
+	Complex imppcb = zpcb.Element12 / zpcb.Element22;
+	this.impall = zall.Element12 / zall.Element22;
 	this.curall = tmp / zall.Element22;
-	Complex zx = zlsi.Element12 / lsi;
+	Complex zx = zlsi.Element12 / imppcb;
 	Complex m = zlsi.Element11 + zx;
 	Complex zfin = this.impall / m;
 	this.PcbImpedance = zfin;
-	Complex a = zlsi.Element21 * lsi + zlsi.Element22;
+	Complex a = zlsi.Element21 * imppcb + zlsi.Element22;
 	this.PcbCurrent = tmp / a;
         return this.impall.Magnitude();
     }
@@ -155,7 +154,6 @@ class Impedance
     {
 	int j;
 	double f;
-	double v;
 	double i;
 	clk.Initialize();
 	NET p = net;
@@ -165,21 +163,21 @@ class Impedance
 		switch (p.key) {
 		case KEY.CLK:
 		    for (j=0; j<Clock.fmax; j++) {
- 			i = clk.frequency(j, p.Frequency);
-			v = clk.current(j, p.Loss);
-			clk.Accumulate(i,
-				calculate(i) * v,
-				PcbCurrent.Magnitude() * v
+ 			f = clk.frequency(j, p.Frequency);
+			i = clk.current(j, p.Current);
+			clk.Accumulate(f,
+				calculate(f) * i,
+				PcbCurrent.Magnitude() * i
 				);
 		    } 
 		    break;
 		case KEY.SIN:
 		    f = p.Frequency;
-		    clk.Accumulate(f, calculate(f) * p.Loss, PcbCurrent.Magnitude() * p.Loss);
+		    clk.Accumulate(f, calculate(f) * p.Current, PcbCurrent.Magnitude() * p.Current);
 		    break;
 		case KEY.FLAT:
 		    for (j=0; j<Clock.tblsize; j++) {
-			clk.VoltageTable[j] += calculate(clk.FrequencyTable[j]) * p.Loss;
+			clk.VoltageTable[j] += calculate(clk.FrequencyTable[j]) * p.Current;
 		    }
 		    break;
 		default:
@@ -208,7 +206,7 @@ class Impedance
 		case KEY.CLK:
 		    for (j=0; j<Clock.fmax; j++) {
 			f = clk.frequency(j, p.Frequency);
-			i = clk.current(j, p.Loss);
+			i = clk.current(j, p.Current);
 			a = calculate(f) * i * Math.Sin(impall.Phase() + Unit.TwoPi * f * t);
 			volt -= a;
 			cp = PcbImpedance.Magnitude() * i * Math.Sin(PcbImpedance.Phase() + Unit.TwoPi * f * t);
@@ -219,20 +217,20 @@ class Impedance
 		    break;
 		case KEY.SIN:
 		    f = p.Frequency;
-		    a = calculate(f) * p.Loss * Math.Sin(impall.Phase() + p.Frequency * Unit.TwoPi * t);
+		    a = calculate(f) * p.Current * Math.Sin(impall.Phase() + p.Frequency * Unit.TwoPi * t);
 		    volt -= a;
-		    ph = PcbImpedance.Magnitude() * p.Loss * Math.Sin(PcbImpedance.Phase() + p.Frequency * Unit.TwoPi * t);
+		    ph = PcbImpedance.Magnitude() * p.Current * Math.Sin(PcbImpedance.Phase() + p.Frequency * Unit.TwoPi * t);
 		    PcbVoltage -= ph;
-		    ph2 = PcbCurrent.Magnitude() * p.Loss * Math.Sin(PcbCurrent.Phase() + p.Frequency * Unit.TwoPi * t);
+		    ph2 = PcbCurrent.Magnitude() * p.Current * Math.Sin(PcbCurrent.Phase() + p.Frequency * Unit.TwoPi * t);
 		    PcbAmplitude -= ph2;
 		    break;
 		case KEY.FLAT:
 		    for (f = 1e+5; f < 1.0e+10; f *= 1.1) {
-			a = calculate(f) * p.Loss * Math.Sin(impall.Phase() + Unit.TwoPi * f * t);
+			a = calculate(f) * p.Current * Math.Sin(impall.Phase() + Unit.TwoPi * f * t);
 			volt -= a;
-			k = PcbImpedance.Magnitude() * p.Loss * Math.Sin(PcbImpedance.Phase() + Unit.TwoPi * f * t);
+			k = PcbImpedance.Magnitude() * p.Current * Math.Sin(PcbImpedance.Phase() + Unit.TwoPi * f * t);
 			PcbVoltage -= k;
-			l = PcbCurrent.Magnitude() * p.Loss * Math.Sin(PcbCurrent.Phase() + Unit.TwoPi * f * t);
+			l = PcbCurrent.Magnitude() * p.Current * Math.Sin(PcbCurrent.Phase() + Unit.TwoPi * f * t);
 			PcbAmplitude -= l;
 		    }
 		    break;
@@ -353,7 +351,7 @@ class Impedance
 		net.Frequency	= Unit.ParseValue(tokens[1]);
 		w		= Unit.ParseValue(tokens[2]);
 		p		= net;
-		p.Loss		= w;
+		p.Current	= w;
 		if (p.Frequency <= 0.0 || w <= 0.0) p.ferr = 1;
 	    }
 	} else if (tokens[0] == "rp") {
@@ -387,7 +385,7 @@ class Impedance
 		net.Frequency	= Unit.ParseValue(tokens[1]);
 		w		= Unit.ParseValue(tokens[2]);
 		p		= net;
-		p.Loss		= w;
+		p.Current	= w;
 		if (p.Frequency <= 0.0 || w <= 0.0) p.ferr = 1;
 	    }
 	}else if(tokens[0] == "flat") {
@@ -398,7 +396,7 @@ class Impedance
 	    } else {
 		w		= Unit.ParseValue(tokens[1]);
 		p		= net;
-		p.Loss		= w;
+		p.Current	= w;
 		if (w <= 0.0) p.ferr = 1;
 	    }
 	} else {
@@ -420,7 +418,7 @@ class Impedance
 	    do {
 		switch (p.key) {
 		case KEY.CLK:
-		    s += ("* CLK : f=" + Unit.FormatValue(p.Frequency) + " i=" + Unit.FormatValue(p.Loss) + "\r\n");
+		    s += ("* CLK : f=" + Unit.FormatValue(p.Frequency) + " i=" + Unit.FormatValue(p.Current) + "\r\n");
 		    if (p.ferr!=0) {
 			s += ("*** ERROR ***\r\n");
 			break;
@@ -429,7 +427,7 @@ class Impedance
 			double w;
 			double i;
 			w = clk.frequency(j, p.Frequency);
-			i = clk.current(j, p.Loss);
+			i = clk.current(j, p.Current);
 			fn = num++;
 			s += ("i" + fn + " n" + 0
 			      + " 0 sin 0 " + Unit.FormatValue(i) + " " + Unit.FormatValue(w));
@@ -438,18 +436,18 @@ class Impedance
 		    }
 		    break;
 		case KEY.FLAT:
-		    s += ("* FLAT : i=" + Unit.FormatValue(p.Loss) + "\r\n");
+		    s += ("* FLAT : i=" + Unit.FormatValue(p.Current) + "\r\n");
 		    s += ("* sorry, but a flat noise source could not be described in the spice netlist.\r\n");
 		    break;
 		case KEY.SIN:
-		    s += ("* CLK : f=" + Unit.FormatValue(p.Frequency) + " i=" + Unit.FormatValue(p.Loss) + "\r\n");
+		    s += ("* CLK : f=" + Unit.FormatValue(p.Frequency) + " i=" + Unit.FormatValue(p.Current) + "\r\n");
 		    if (p.ferr!=0) {
 			s += ("*** ERROR ***\r\n");
 			break;
 		    }
 		    fn = num++;
 		    s += ("i" + fn + " n" + 0
-			  + " 0 sin 0 " + Unit.FormatValue(p.Loss) + " " + Unit.FormatValue(p.Frequency));
+			  + " 0 sin 0 " + Unit.FormatValue(p.Current) + " " + Unit.FormatValue(p.Frequency));
 		    if (num==1) s += " ac=1";
 		    s += ("\r\n");
 		    break;

@@ -9,7 +9,7 @@ class NET {
     public double Capacitance;
     public double Resistance;
     public double Frequency;
-    public double Loss;
+    public double Current;
     public double DelayTime;            //delay覚えとく
     public double CharacteristicImpedance; //特性インピーダンス
     public int Multiplicity;
@@ -20,7 +20,7 @@ class NET {
         key = 0;
         CharacteristicImpedance = 0.0;
         DelayTime = 0.0;
-        Loss = 0.0;
+        Current = 0.0;
         Frequency = 0.0;
         Resistance = 0.0;
         Capacitance = 0.0;
@@ -44,28 +44,28 @@ class NET {
         }
     }
     public void Ustrip() {
-        double wd_h = Width;
-        if (wd_h > 0.0) {
+        double wd = Width;
+        if (wd > 0.0) {
             double ht = Height;
             if (ht > 0.0 && leng > 0.0) {
                 double er = Resistance;
                 if (er >= 0.0) {
                     if (er <= 0.0) Resistance = 4.5;
                     double e0;
-                    if (wd_h < ht) {
-                        double r9 = 1.0 / Math.Sqrt(ht * 12.0 / wd_h + 1.0);
+                    if (wd < ht) {
+                        double r9 = 1.0 / Math.Sqrt(ht * 12.0 / wd + 1.0);
                         double t = 1.0 - Width / Height;
                         er = this.Resistance;
                         e0 = (t * 0.04 * t + r9) * ((er - 1.0) * 0.5) + (er + 1.0) * 0.5;
                     } else {
                         double fg1 = (Resistance - 1.0) * 0.5;
-                        double z1 = fg1 / Math.Sqrt(ht * 12.0 / wd_h + 1.0);
+                        double z1 = fg1 / Math.Sqrt(ht * 12.0 / wd + 1.0);
                         e0 = (Resistance + 1.0) * 0.5 + z1;
                     }
-                    wd_h = Width;
+                    wd = Width;
                     ht = Height;
-                    if (wd_h < ht) {
-                        CharacteristicImpedance = Math.Log(wd_h * 0.25 / ht + ht * 8.0 / wd_h) * (60.0 / Math.Sqrt(e0));
+                    if (wd < ht) {
+                        CharacteristicImpedance = Math.Log(wd * 0.25 / ht + ht * 8.0 / wd) * (60.0 / Math.Sqrt(e0));
                     } else {
                         double fg4 = Unit.Pi * 120.0 / Math.Sqrt(e0);
                         double f3 = Math.Log(Width / Height + 1.444) * 0.667;
@@ -108,7 +108,7 @@ class NET {
         dup.Capacitance = Capacitance;
         dup.Resistance = Resistance;
         dup.Frequency = Frequency;
-        dup.Loss = Loss;
+        dup.Current = Current;
         dup.DelayTime = DelayTime;
         dup.CharacteristicImpedance = CharacteristicImpedance;
         dup.Multiplicity = Multiplicity;
