@@ -39,7 +39,6 @@ class Impedance
     }
     public void Reset()
     {
-	if (net is System.IDisposable) (net as System.IDisposable).Dispose();
 	net = null;
 	clk.Initialize();
     }
@@ -193,8 +192,6 @@ class Impedance
 	double f;
 	int j;
 	double i;
-	double a;
-	double k, l, ph, cp, cp2, ph2;
 	PcbAmplitude = 0;
 	PcbVoltage = 0;
 	volt = 0;
@@ -207,31 +204,22 @@ class Impedance
 		    for (j=0; j<Clock.fmax; j++) {
 			f = clk.frequency(j, p.Frequency);
 			i = clk.current(j, p.Current);
-			a = calculate(f) * i * Math.Sin(impall.Phase() + Unit.TwoPi * f * t);
-			volt -= a;
-			cp = PcbImpedance.Magnitude() * i * Math.Sin(PcbImpedance.Phase() + Unit.TwoPi * f * t);
-			PcbVoltage -= cp;
-			cp2 = PcbCurrent.Magnitude() * i * Math.Sin(PcbCurrent.Phase() + Unit.TwoPi * f * t);
-			PcbAmplitude -= cp2;
+			volt -= calculate(f) * i * Math.Sin(impall.Phase() + Unit.TwoPi * f * t);
+			PcbVoltage -= PcbImpedance.Magnitude() * i * Math.Sin(PcbImpedance.Phase() + Unit.TwoPi * f * t);
+			PcbAmplitude -= PcbCurrent.Magnitude() * i * Math.Sin(PcbCurrent.Phase() + Unit.TwoPi * f * t);
 		    } 
 		    break;
 		case KEY.SIN:
 		    f = p.Frequency;
-		    a = calculate(f) * p.Current * Math.Sin(impall.Phase() + p.Frequency * Unit.TwoPi * t);
-		    volt -= a;
-		    ph = PcbImpedance.Magnitude() * p.Current * Math.Sin(PcbImpedance.Phase() + p.Frequency * Unit.TwoPi * t);
-		    PcbVoltage -= ph;
-		    ph2 = PcbCurrent.Magnitude() * p.Current * Math.Sin(PcbCurrent.Phase() + p.Frequency * Unit.TwoPi * t);
-		    PcbAmplitude -= ph2;
+		    volt -= calculate(f) * p.Current * Math.Sin(impall.Phase() + p.Frequency * Unit.TwoPi * t);
+		    PcbVoltage -= PcbImpedance.Magnitude() * p.Current * Math.Sin(PcbImpedance.Phase() + p.Frequency * Unit.TwoPi * t);
+		    PcbAmplitude -= PcbCurrent.Magnitude() * p.Current * Math.Sin(PcbCurrent.Phase() + p.Frequency * Unit.TwoPi * t);
 		    break;
 		case KEY.FLAT:
 		    for (f = 1e+5; f < 1.0e+10; f *= 1.1) {
-			a = calculate(f) * p.Current * Math.Sin(impall.Phase() + Unit.TwoPi * f * t);
-			volt -= a;
-			k = PcbImpedance.Magnitude() * p.Current * Math.Sin(PcbImpedance.Phase() + Unit.TwoPi * f * t);
-			PcbVoltage -= k;
-			l = PcbCurrent.Magnitude() * p.Current * Math.Sin(PcbCurrent.Phase() + Unit.TwoPi * f * t);
-			PcbAmplitude -= l;
+			volt -= calculate(f) * p.Current * Math.Sin(impall.Phase() + Unit.TwoPi * f * t);
+			PcbVoltage -= PcbImpedance.Magnitude() * p.Current * Math.Sin(PcbImpedance.Phase() + Unit.TwoPi * f * t);
+			PcbAmplitude -= PcbCurrent.Magnitude() * p.Current * Math.Sin(PcbCurrent.Phase() + Unit.TwoPi * f * t);
 		    }
 		    break;
 		default:
@@ -429,7 +417,7 @@ class Impedance
 			w = clk.frequency(j, p.Frequency);
 			i = clk.current(j, p.Current);
 			fn = num++;
-			s += ("i" + fn + " n" + 0
+			s += ("i" + fn + " n0"
 			      + " 0 sin 0 " + Unit.FormatValue(i) + " " + Unit.FormatValue(w));
 			if (num==1) s += " ac=1";
 			s += ("\r\n");
@@ -446,7 +434,7 @@ class Impedance
 			break;
 		    }
 		    fn = num++;
-		    s += ("i" + fn + " n" + 0
+		    s += ("i" + fn + " n0"
 			  + " 0 sin 0 " + Unit.FormatValue(p.Current) + " " + Unit.FormatValue(p.Frequency));
 		    if (num==1) s += " ac=1";
 		    s += ("\r\n");

@@ -197,7 +197,6 @@ class NoiseWin {
             int y = y2j(f);
             g.DrawLine(grayPen, 0, y, 500, y);
             var ff = Unit.FormatValue(f);
-            y = y2j(f);
             g.DrawString(ff, font, grayBrush, 1, y);
             g.DrawString(ff, font, grayBrush, 460, y);
         }
@@ -206,7 +205,6 @@ class NoiseWin {
             int x = x2i(f);
             g.DrawLine(grayPen, x, 0, x, 300);
             var ff = Unit.FormatValue(f);
-            x = x2i(f);
             g.DrawString(ff, font, grayBrush, x, 1);
         }
 
@@ -333,9 +331,8 @@ class NoiseWin {
         outnet = "* Voltage PWL\r\n" +
 					"v0 n0 0 pwl\r\n";
         for (int j=0; j<400; j++) {
-            var string1 =  outnet +
+            outnet = outnet +
               "+ " + Unit.FormatValue(t [j]) + " " + Unit.FormatValue(v1 [j]) + "\r\n";
-            outnet = string1;
         }
         outnet = outnet + ".end\r\n";
     }
