@@ -19,17 +19,13 @@ struct Complex {
     }
 
     public double Magnitude() {
-        double ri = i;
-        double rr = r;
-
-        return Math.Sqrt(rr * rr + ri * ri);
+        return Math.Sqrt(r * r + i * i);
     }
 
     public double Phase() {
         if (Math.Abs(r) < 1e-15) return Math.Atan(i / 1e-15);
-        double rr = r;
-        if (rr < 0.0) return Unit.Pi - Math.Atan(-(i / r));
-        return Math.Atan(i / rr);
+        if (r < 0.0) return Unit.Pi - Math.Atan(-(i / r));
+        return Math.Atan(i / r);
     }
 
     public Complex op_Addition(Complex b) {
@@ -55,37 +51,17 @@ struct Complex {
         return this;
     }
     public Complex op_Multiply(Complex b) {
-        double br, bi, rr, ri, rrbr, rribi, ribr, rrbi;
         Complex ans = new Complex();
 
-        rr = r;
-        br = b.r;
-        ri = i;
-        bi = b.i;
-        rrbr = rr * br;
-        rribi = ri * bi;
-        ribr = ri * br;
-        rrbi = rr * bi;
-
-        ans.r = rrbr - rribi;
-        ans.i = ribr + rrbi;
+        ans.r = r * b.r - i * b.i;
+        ans.i = i * b.r + r * b.i;
         return ans;
     }
     public Complex op_MultiplicationAssignment(Complex b) {
-        double br, bi, rr, ri, rrbr, rribi, ribr, rrbi;
         Complex ans = this;
 
-        rr = ans.r;
-        br = b.r;
-        ri = ans.i;
-        bi = b.i;
-        rrbr = rr * br;
-        rribi = ri * bi;
-        ribr = ri * br;
-        rrbi = rr * bi;
-
-        this.r = rrbr - rribi;
-        this.i = ribr + rrbi;
+        this.r = ans.r * b.r - ans.i * b.i;
+        this.i = ans.i * b.r + ans.r * b.i;
         return this;
     }
     public Complex op_Division(Complex c) {

@@ -62,8 +62,6 @@ class NET {
                         double z1 = fg1 / Math.Sqrt(ht * 12.0 / wd + 1.0);
                         e0 = (Resistance + 1.0) * 0.5 + z1;
                     }
-                    wd = Width;
-                    ht = Height;
                     if (wd < ht) {
                         CharacteristicImpedance = Math.Log(wd * 0.25 / ht + ht * 8.0 / wd) * (60.0 / Math.Sqrt(e0));
                     } else {
